@@ -8,7 +8,7 @@
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using UnityEngine;
-using FensaroCore.Common;
+using KydlCore.Common;
 using FocusFollowedPlayer.Core;
 
 namespace FocusFollowedPlayer

@@ -8,7 +8,7 @@
  */
 using System;
 using System.Globalization;
-using FensaroCore.Common;
+using KydlCore.Common;
 using FocusFollowedPlayer.Core;
 
 namespace FocusFollowedPlayer

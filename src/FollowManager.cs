@@ -11,7 +11,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
 using UnityEngine;
-using FensaroCore.Common;
+using KydlCore.Common;
 using FocusFollowedPlayer.Configuration;
 using FocusFollowedPlayer.Core;
 

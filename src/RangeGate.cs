@@ -6,7 +6,7 @@
  * keeps its own memory.
  */
 using System;
-using FensaroCore.Common;
+using KydlCore.Common;
 using FocusFollowedPlayer.Core;
 
 namespace FocusFollowedPlayer

@@ -5,7 +5,7 @@
 using System;
 using KydlCore.Common;
 using KydlCore.Core;
-using KydlCore.Integrations.Valheim;
+using FocusFollowedPlayer.Integrations.Valheim;
 
 namespace FocusFollowedPlayer.Bootstrap
 {

@@ -362,9 +362,9 @@ namespace FocusFollowedPlayer.Configuration
             // serves as the default, used when the file has no value under the new key.
             Enabled = c.Bind<Boolean>("General", "Enable Mod", Old(c,
                 "General", "Enable mod", "General", "EnableAll"),
-                KydlCore.Common.ConfigOrder.First("Turns the whole mod on/off for you: no health bar hiding, no glow, no " +
+                ConfigOrder.First("Turns the whole mod on/off for you: no health bar hiding, no glow, no " +
                 "arrow, you cannot follow anybody and nobody can follow you (follow requests are answered " +
-                "with 'does not allow being followed').", null));
+                "with 'does not allow being followed')."));
             ShowHealthOfAllPlayers = c.Bind<Boolean>("General", "ShowHealthOfAllPlayers", false,
                 "OFF (default): while you follow somebody, the health bars of all OTHER players are hidden. " +
                 "ON: the health bars of all players are shown as usual.");

@@ -14,7 +14,7 @@ using System.Collections.Generic;
 using BepInEx;
 using UnityEngine;
 using HarmonyLib;
-using FensaroCore.Common;
+using KydlCore.Common;
 
 using FocusFollowedPlayer.Core;
 using FocusFollowedPlayer.Configuration;

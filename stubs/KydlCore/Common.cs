@@ -175,7 +175,7 @@ namespace KydlCore.Common
             {
                 if (!_config.Keys.Contains(kv.Key)) continue;
                 ConfigEntryBase entry = _config[kv.Key];
-                try { if (!Equals(TomlTypeConverter.Deserialize(kv.Value, entry.SettingType), entry.BoxedValue)) return true; }
+                try { if (TomlTypeConverter.Serialize(TomlTypeConverter.Deserialize(kv.Value, entry.SettingType)) != entry.GetSerializedValue()) return true; }
                 catch (Exception e) when (e is FormatException || e is OverflowException || e is ArgumentException) { return true; }
             }
             return false;

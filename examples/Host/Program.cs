@@ -61,7 +61,7 @@ internal static class Program
             case "pad": ZInput.Hold(w.Skip(1).ToArray()); Engine.Frame(); break;
             case "portal": _game.WalkIntoPortal(w[1]); Engine.Frame(); break;
             case "rpc": ZRoutedRpc.instance.Handle(_game.UserId(w[1]), w[2], w.Skip(3).Cast<object>().ToArray()); Engine.Frame(); break;
-            case "cfg": EditConfig(w[1], w[2], string.Join(" ", w.Skip(3))); break;
+            case "cfg": EditConfig(w[1], string.Join(" ", w.Skip(2).Take(w.Length - 3)), w.Last()); break;
             case "hook": Say(TestLab.Run(w[1], w.Length > 2 ? string.Join(" ", w.Skip(2)) : null)); break;
             case "hub": Hub(w); break;
             case "show": Show(); break;

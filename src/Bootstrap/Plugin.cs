@@ -65,6 +65,7 @@ namespace FocusFollowedPlayer.Bootstrap
             PatchInstaller.Apply(ModGuid, Assembly.GetExecutingAssembly());
             _installer = new ModInstaller(Config);
             var installed = _installer.Install();
+            ModSync.Start();
             // Subscribed only after Install, so settings written during setup never call Refresh
             // on a half-built installer.
             Config.SettingChanged += OnSettingChanged;

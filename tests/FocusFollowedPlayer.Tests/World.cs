@@ -32,6 +32,17 @@ namespace FocusFollowedPlayer.Tests
         /// <summary>Closes any game left open, then starts a new one in an empty folder (with <paramref name="files"/> in its config folder).</summary>
         public World(params (string name, string text)[] files)
         {
+            Close();
+            Root = Path.Combine(Path.GetTempPath(), "ffp-tests", System.Guid.NewGuid().ToString("N"));
+            Paths.SetRoot(Root);
+            foreach (var (name, text) in files) File.WriteAllText(Path.Combine(Paths.ConfigPath, name), text);
+        }
+
+        /// <summary>Closes the game and starts it again in the same folder.</summary>
+        public World Restart() { Close(); return Start(); }
+
+        private static void Close()
+        {
             Engine.Shutdown();
             Chainloader.Reset();
             PortalTracker.Clear();
@@ -40,9 +51,6 @@ namespace FocusFollowedPlayer.Tests
                 FieldInfo field = typeof(ShaderProvider).GetField(f, BindingFlags.Static | BindingFlags.NonPublic);
                 field.SetValue(null, field.FieldType == typeof(bool) ? (object)false : null);
             }
-            Root = Path.Combine(Path.GetTempPath(), "ffp-tests", System.Guid.NewGuid().ToString("N"));
-            Paths.SetRoot(Root);
-            foreach (var (name, text) in files) File.WriteAllText(Path.Combine(Paths.ConfigPath, name), text);
             lock (Log) Log.Clear();
         }
 

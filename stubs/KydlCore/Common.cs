@@ -152,26 +152,26 @@ namespace KydlCore.Common
     {
         private const float PollSeconds = 0.25f;
         private ConfigFile _config;
-        private DateTime _seen;
+        private string _seen;
         private float _nextPoll;
 
-        public ConfigReloader(ConfigFile config) { _config = config; _seen = Stamp(); }
+        public ConfigReloader(ConfigFile config) { _config = config; _seen = Text(); }
 
-        private DateTime Stamp() => File.Exists(_config.ConfigFilePath) ? File.GetLastWriteTimeUtc(_config.ConfigFilePath) : DateTime.MinValue;
+        private string Text() => File.Exists(_config.ConfigFilePath) ? File.ReadAllText(_config.ConfigFilePath) : "";
 
         public void Tick()
         {
             if (_config == null || Time.realtimeSinceStartup < _nextPoll) return;
             _nextPoll = Time.realtimeSinceStartup + PollSeconds;
-            DateTime stamp = Stamp();
-            if (stamp == _seen) return;
-            _seen = stamp;
+            string text = Text();
+            if (text == _seen) return;
+            _seen = text;
             if (Edited()) { ModLog.Info("ConfigReloader: " + Path.GetFileName(_config.ConfigFilePath) + " changed on disk, reloading"); _config.Reload(); }
         }
 
         private bool Edited()
         {
-            foreach (var kv in ConfigFile.Parse(File.ReadAllLines(_config.ConfigFilePath)))
+            foreach (var kv in ConfigFile.Parse(_seen.Split('\n')))
             {
                 if (!_config.Keys.Contains(kv.Key)) continue;
                 ConfigEntryBase entry = _config[kv.Key];

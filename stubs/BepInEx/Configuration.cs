@@ -138,7 +138,6 @@ namespace BepInEx.Configuration
         protected Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
 
         public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
@@ -199,7 +198,6 @@ namespace BepInEx.Configuration
                 }
             }
             finally { SaveOnConfigSet = save; }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>The section/key/value lines of the .cfg text format, in file order.</summary>
@@ -281,7 +279,7 @@ namespace BepInEx.Configuration
     public static class TomlTypeConverter
     {
         public static bool CanConvert(Type t) =>
-            t == typeof(bool) || t == typeof(string) || t == typeof(float) || t == typeof(int) || t == typeof(Color) || t == typeof(KeyboardShortcut);
+            t == typeof(bool) || t == typeof(string) || t == typeof(float) || t == typeof(Color) || t == typeof(KeyboardShortcut);
 
         public static string Serialize(object value)
         {
@@ -289,7 +287,6 @@ namespace BepInEx.Configuration
             {
                 case bool b: return b ? "true" : "false";
                 case float f: return f.ToString(NumberFormatInfo.InvariantInfo);
-                case int i: return i.ToString(NumberFormatInfo.InvariantInfo);
                 case Color c: return Hex(c.r) + Hex(c.g) + Hex(c.b) + Hex(c.a);
                 case KeyboardShortcut k: return k.Serialize();
                 case string s: return s.Replace("\\", "\\\\").Replace("\n", "\\n").Replace("\r", "\\r");
@@ -303,7 +300,6 @@ namespace BepInEx.Configuration
         {
             if (type == typeof(bool)) return bool.Parse(text);
             if (type == typeof(float)) return float.Parse(text, NumberFormatInfo.InvariantInfo);
-            if (type == typeof(int)) return int.Parse(text, NumberFormatInfo.InvariantInfo);
             if (type == typeof(KeyboardShortcut)) return KeyboardShortcut.Deserialize(text);
             if (type == typeof(Color))
             {

@@ -41,7 +41,6 @@ namespace BepInEx
     {
         public static string BepInExRootPath { get; private set; } = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
 
         /// <summary>Where the game's BepInEx folder is; the config folder is made below it.</summary>
         public static void SetRoot(string root) { BepInExRootPath = root; Directory.CreateDirectory(ConfigPath); }
@@ -95,7 +94,7 @@ namespace BepInEx.Bootstrap
         private static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
         internal static PluginInfo Loading;
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-        public static GameObject ManagerObject { get; private set; }
+        private static GameObject ManagerObject;
 
         /// <summary>Records a plugin that another assembly brought in as loaded.</summary>
         public static void AddLoaded(string guid, string name, string version)

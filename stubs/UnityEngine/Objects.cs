@@ -13,8 +13,6 @@ namespace UnityEngine
         private readonly int _id = ++_nextId;
         public string name { get; set; } = "";
 
-        public int GetInstanceID() => _id;
-
         /// <summary>Marks the object for destruction at the end of the frame, as Unity does.</summary>
         public static void Destroy(Object obj) { if (!IsNull(obj)) Engine.QueueDestroy(obj); }
         public static void DontDestroyOnLoad(Object obj) { }
@@ -40,7 +38,6 @@ namespace UnityEngine
         public Transform transform { get; }
         public GameObject gameObject => this;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -144,7 +141,6 @@ namespace UnityEngine
 
         public Transform parent => _parent;
         internal IEnumerable<Transform> Children => _children;
-        public int childCount => _children.Count;
 
         public void SetParent(Transform p) { SetParent(p, true); }
         public void SetParent(Transform p, bool worldPositionStays)
@@ -267,7 +263,6 @@ namespace UnityEngine
         public static float realtimeSinceStartup { get; private set; }
         public static float deltaTime { get; private set; }
         public static float timeScale { get; set; } = 1f;
-        public static int frameCount { get; private set; }
 
         internal static void Advance(float seconds)
         {
@@ -275,22 +270,19 @@ namespace UnityEngine
             time += deltaTime;
             unscaledTime += seconds;
             realtimeSinceStartup += seconds;
-            frameCount++;
         }
     }
 
     public enum KeyCode { None = 0, Return = 13, Escape = 27, Space = 32, F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, LeftShift = 304, LeftControl = 306, LeftAlt = 308 }
 
-    /// <summary>The keyboard: a press lasts one frame (GetKeyDown), a hold lasts until released.</summary>
+    /// <summary>The keyboard: a key pressed is down (and held) for one frame.</summary>
     public static class Input
     {
         private static readonly HashSet<KeyCode> _down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> _held = new HashSet<KeyCode>();
 
         public static void Press(KeyCode key) { _down.Add(key); }
-        public static void Hold(KeyCode key, bool held) { if (held) _held.Add(key); else _held.Remove(key); }
         public static bool GetKeyDown(KeyCode key) => _down.Contains(key);
-        public static bool GetKey(KeyCode key) => _down.Contains(key) || _held.Contains(key);
+        public static bool GetKey(KeyCode key) => _down.Contains(key);
         internal static void EndFrame() { _down.Clear(); }
     }
 

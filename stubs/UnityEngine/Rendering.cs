@@ -67,13 +67,11 @@ namespace UnityEngine
     {
         private Vector3[] _vertices = new Vector3[0];
         private readonly List<int[]> _triangles = new List<int[]> { new int[0] };
-        public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = (Vector3[])value.Clone(); }
         public int vertexCount => _vertices.Length;
         public int subMeshCount { get => _triangles.Count; set { while (_triangles.Count < value) _triangles.Add(new int[0]); } }
         public Bounds bounds { get; private set; }
         public void SetVertices(List<Vector3> v) { _vertices = v.ToArray(); }
         public void SetTriangles(List<int> t, int submesh) { subMeshCount = submesh + 1; _triangles[submesh] = t.ToArray(); }
-        public int[] GetTriangles(int submesh) => (int[])_triangles[submesh].Clone();
         public void RecalculateNormals() { }
         public void RecalculateBounds()
         {

@@ -107,7 +107,6 @@ namespace UnityEngine.UIElements
         public PickingMode pickingMode { get; set; }
         public VisualElement parent { get; private set; }
         public IEnumerable<VisualElement> Children() => _children.ToList();
-        public int childCount => _children.Count;
 
         public void Add(VisualElement child)
         {

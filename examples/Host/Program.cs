@@ -18,6 +18,7 @@ internal static class Program
 {
     private const string ModGuid = "com.velvemex.FocusFollowedPlayer";
     private static Game _game;
+    private static string CfgPath => Path.Combine(Paths.ConfigPath, ModGuid + ".cfg");
 
     private static int Main()
     {
@@ -27,8 +28,7 @@ internal static class Program
         Chainloader.LoadPlugins(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "FocusFollowedPlayer.dll")));
         _game = Game.StartWorld();
         Engine.Run(0.5f);
-        string cfg = Path.Combine(Paths.ConfigPath, ModGuid + ".cfg");
-        Say("host: settings file " + cfg + ", sections " + string.Join(", ", File.ReadAllLines(cfg).Where(l => l.StartsWith("["))));
+        Say("host: settings file " + CfgPath + ", sections " + string.Join(", ", File.ReadAllLines(CfgPath).Where(l => l.StartsWith("["))));
         Say("host: Harmony patched " + string.Join(", ", HarmonyLib.Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name)));
         Say("host: world started as " + Player.m_localPlayer.GetPlayerName() + "; reading commands");
 
@@ -73,7 +73,6 @@ internal static class Program
     private static void Hub(string[] w)
     {
         string verb = w.Length > 1 ? w[1] : "";
-        string rest = string.Join(" ", w.Skip(2));
         switch (verb)
         {
             case "open": if (!KyHub.Open(ModGuid, w[2])) Say("host: no tab '" + w[2] + "'"); break;
@@ -101,8 +100,7 @@ internal static class Program
     /// <summary>Edits one value in the .cfg file on disk, as a user with a text editor would.</summary>
     private static void EditConfig(string section, string key, string value)
     {
-        string path = Path.Combine(Paths.ConfigPath, ModGuid + ".cfg");
-        var lines = File.ReadAllLines(path).ToList();
+        var lines = File.ReadAllLines(CfgPath).ToList();
         int start = lines.FindIndex(l => l.Trim() == "[" + section + "]");
         int end = start < 0 ? -1 : lines.FindIndex(start + 1, l => l.Trim().StartsWith("["));
         if (end < 0) end = lines.Count;
@@ -110,8 +108,8 @@ internal static class Program
         if (at >= 0) lines[at] = key + " = " + value;
         else if (start >= 0) lines.Insert(start + 1, key + " = " + value);
         else lines.AddRange(new[] { "[" + section + "]", key + " = " + value });
-        File.WriteAllLines(path, lines);
-        Say("host: wrote " + key + " = " + value + " under [" + section + "] in " + path);
+        File.WriteAllLines(CfgPath, lines);
+        Say("host: wrote " + key + " = " + value + " under [" + section + "] in " + CfgPath);
     }
 
     private static void Show()

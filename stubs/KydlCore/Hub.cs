@@ -42,7 +42,7 @@ namespace KydlCore.Features.Hub.Contracts
     public sealed class KyPage
     {
         public List<KySection> Sections { get; } = new List<KySection>();
-        /// <summary>A short text of what the page shows; the hub redraws when it changes.</summary>
+        /// <summary>A short text of what the page shows, set by the page's builder.</summary>
         public string State { get; set; } = "";
         public KySection Section(string title) { var s = new KySection(title); Sections.Add(s); return s; }
     }
@@ -65,7 +65,6 @@ namespace KydlCore.Features.Hub.Contracts
 
         public static event Action<string, string> TabShown;
         public static bool IsOpen { get; private set; }
-        public static KyPage Page { get; private set; }
 
         public static void SetModTitle(string modGuid, string title, string subtitle) { _titles[modGuid] = title; }
         public static string Title(string modGuid) => _titles.TryGetValue(modGuid, out string t) ? t : modGuid;
@@ -89,7 +88,7 @@ namespace KydlCore.Features.Hub.Contracts
             if (tab == null) return false;
             _tabs.Remove(tab);
             Log.LogInfo("KyHub: tab '" + id + "' removed from " + Title(modGuid));
-            if (_shown == tab) { _shown = null; Page = null; }
+            if (_shown == tab) _shown = null;
             return true;
         }
 
@@ -109,20 +108,17 @@ namespace KydlCore.Features.Hub.Contracts
             return true;
         }
 
-        public static void Close() { IsOpen = false; _shown = null; Page = null; }
+        public static void Close() { IsOpen = false; _shown = null; }
 
         /// <summary>Builds the shown tab's page again from its builder.</summary>
-        public static KyPage Redraw()
-        {
-            Page = IsOpen && _shown != null && _tabs.Contains(_shown) ? _shown.Build() : null;
-            return Page;
-        }
+        public static KyPage Redraw() => IsOpen && _shown != null && _tabs.Contains(_shown) ? _shown.Build() : null;
 
-        /// <summary>Clicks the button with that text (in the given table row, 1-based, when one is named); the page is redrawn.</summary>
+        /// <summary>Clicks the button with that text (in the given table row, 1-based, when one is named) on the freshly drawn page.</summary>
         public static bool Click(string text, int row = 0)
         {
-            if (Redraw() == null) return false;
-            foreach (var item in Page.Sections.SelectMany(s => s.Items))
+            KyPage page = Redraw();
+            if (page == null) return false;
+            foreach (var item in page.Sections.SelectMany(s => s.Items))
             {
                 Action click = null;
                 if (row > 0 && item.Rows != null && row <= item.Rows.Count)
@@ -131,7 +127,6 @@ namespace KydlCore.Features.Hub.Contracts
                     click = item.OnClick;
                 if (click == null) continue;
                 click();
-                Redraw();
                 return true;
             }
             return false;
@@ -147,7 +142,6 @@ namespace KydlCore.Features.Hub.Contracts
                 foreach (var kv in config.Where(kv => kv.Key.Section == name).OrderByDescending(kv => Attributes(kv.Value)?.Order ?? 0).ThenBy(kv => kv.Key.Key, StringComparer.Ordinal))
                     if (Attributes(kv.Value)?.Browsable != false) section.Entry(kv.Value);
             }
-            page.State = string.Join(",", config.Where(kv => sections.Contains(kv.Key.Section)).Select(kv => kv.Value.GetSerializedValue()));
             return page;
         }
 
@@ -181,9 +175,10 @@ namespace KydlCore.Features.Hub.Contracts
         public static List<string> Render()
         {
             var lines = new List<string>();
-            if (Redraw() == null) { lines.Add("(hub closed)"); return lines; }
+            KyPage page = Redraw();
+            if (page == null) { lines.Add("(hub closed)"); return lines; }
             lines.Add("== " + Title(_shown.ModGuid) + " > " + _shown.Title + " ==  tabs: " + string.Join(" | ", Tabs(_shown.ModGuid).Select(t => t.Id)));
-            foreach (KySection s in Page.Sections)
+            foreach (KySection s in page.Sections)
             {
                 lines.Add("[" + s.Title + "]");
                 foreach (var item in s.Items)

@@ -22,7 +22,7 @@ namespace FocusFollowedPlayer.Glow
         private static AssetBundle _bundle;
         private static Shader _shader;
         /// <summary>
-        /// The tried flags make each load run at most once per session. A failed attempt is not
+        /// The tried flags make each load run at most once until Unload. A failed attempt is not
         /// retried, so later callers get null without new log lines.
         /// </summary>
         private static bool _bundleTried;
@@ -228,6 +228,8 @@ namespace FocusFollowedPlayer.Glow
             }
             _bundle = null;
             _shader = null;
+            _bundleTried = false;
+            _shaderTried = false;
         }
     }
 }

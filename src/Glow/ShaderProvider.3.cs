@@ -23,15 +23,14 @@ namespace FocusFollowedPlayer.Glow
         private static AssetBundle _bundle;
         private static Shader _shader;
         /// <summary>
-        /// Unload does not reset these flags, so after Unload both EnsureBundle and Get return null
-        /// without reloading.
+        /// Unload resets these flags, so after Unload both EnsureBundle and Get load again.
         /// </summary>
         private static bool _bundleTried;
         private static bool _shaderTried;
 
         public static AssetBundle EnsureBundle()
         {
-            // Only one load attempt is made per session; a failure is not retried.
+            // Only one load attempt is made until Unload; a failure is not retried.
             if (_bundle != null || _bundleTried) return _bundle;
             _bundleTried = true;
 
@@ -196,6 +195,8 @@ namespace FocusFollowedPlayer.Glow
             if (_bundle != null) _bundle.Unload(false);
             _bundle = null;
             _shader = null;
+            _bundleTried = false;
+            _shaderTried = false;
         }
     }
 }

@@ -3,7 +3,7 @@
  * first and then a same-named file in the plugin folder. Get and LoadOptional both go through
  * EnsureBundle, so whichever runs first triggers the single load attempt. Both then use
  * ResolvePath to match a requested path against the bundle's own asset names. All state is static
- * and shared process-wide, and Unload drops the cached bundle and shader references.
+ * and shared process-wide, and Unload drops the cached bundle, shader and tried flags.
  */
 using System;
 using System.IO;
@@ -301,10 +301,12 @@ namespace FocusFollowedPlayer.Glow
                 // from it, such as the shader, so materials using them stay valid.
                 _bundle.Unload(false);
             }
-            // Clears both cached references, so Get's cache no longer holds the shader and
-            // EnsureBundle's cache no longer holds the bundle.
+            // Clears both cached references and the tried flags, so the next EnsureBundle and Get
+            // load the bundle and the shader again.
             _bundle = null;
             _shader = null;
+            _bundleTried = false;
+            _shaderTried = false;
         }
     }
 }

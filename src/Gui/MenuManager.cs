@@ -319,6 +319,7 @@ namespace FocusFollowedPlayer.Gui
                 TakeSnapshot();
                 _root.style.display = DisplayStyle.Flex;
                 IsOpen = true;
+                AlertsTabOpen = _selected == AlertsTabIndex;
                 FFLog.Verbose("Menu: opened");
                 RefreshAll();
             }

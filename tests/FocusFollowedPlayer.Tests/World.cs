@@ -2,13 +2,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using FocusFollowedPlayer.Bootstrap;
-using FocusFollowedPlayer.Glow;
 using FocusFollowedPlayer.Portals;
 using KydlCore;
 using UnityEngine;
@@ -46,11 +44,6 @@ namespace FocusFollowedPlayer.Tests
             Engine.Shutdown();
             Chainloader.Reset();
             PortalTracker.Clear();
-            foreach (string f in new[] { "_bundle", "_shader", "_bundleTried", "_shaderTried" })
-            {
-                FieldInfo field = typeof(ShaderProvider).GetField(f, BindingFlags.Static | BindingFlags.NonPublic);
-                field.SetValue(null, field.FieldType == typeof(bool) ? (object)false : null);
-            }
             lock (Log) Log.Clear();
         }
 

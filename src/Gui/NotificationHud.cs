@@ -45,7 +45,7 @@ namespace FocusFollowedPlayer.Gui
         private VisualElement _previewBox;   // preview line on top, shown while the Alerts preview is on
         private Label[] _previewLabels;
 
-        // Pattern 14 (soft-off): retry building the UI after a delay instead of giving up forever.
+        // Retry building the UI after a delay instead of giving up forever.
         // Seconds between failed build attempts.
         private const float BuildRetrySeconds = 5f;
         /// <summary>
@@ -188,7 +188,7 @@ namespace FocusFollowedPlayer.Gui
             }
         }
 
-        // Pattern 14 (soft-off): try to build again later instead of giving up for good.
+        // Try to build again later instead of giving up for good.
         private bool EnsureBuilt()
         {
             if (RuleLog.IsOn() && ModLog.IsDue("Msg.EnsureBuilt", 2)) ModLog.Every("Msg.EnsureBuilt", 2, $"Msg.EnsureBuilt() - box={(_box != null)}, next attempt in {(_nextBuildAttempt - Time.unscaledTime):0.0} s");

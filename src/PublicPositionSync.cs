@@ -74,7 +74,7 @@ namespace FocusFollowedPlayer
                 {
                     // Tell the follower that sharing is refused on this side.
                     FFLog.Verbose("PublicPositionSync: refused (Enabled=" + ModSettings.Enabled.Value + ", AllowFollowAndShare=" + ModSettings.AllowFollowAndShare.Value + ") -> telling the follower");
-                    (ZRoutedRpc.instance)?.InvokeRoutedRPC(sender, DeniedRpcName);
+                    ZRoutedRpc.instance?.InvokeRoutedRPC(sender, DeniedRpcName);
                     if (RuleLog.IsOn()) ModLog.Verbose("PublicPositionSync.RPC_Follow: returns (line 53) - inputs (sender=" + sender + ", wantPublic=" + wantPublic + ")"); return;
                 }
                 // Any ping keeps the sharing window open while we are the ones who turned sharing on.

@@ -93,7 +93,7 @@ namespace FocusFollowedPlayer.Glow
     {
       // The RuleLog trace lines throughout are throttled per key to one message every two seconds
       // and do not change control flow.
-      if (RuleLog.IsOn() && ModLog.IsDue("Entry.Update", 2.0)) ModLog.Every("Entry.Update", 2.0, string.Format("Entry.Update() - load failed={0}, target={1}, outlines={2}", _loadFailed, _target != null ? (_target as UnityEngine.Object).name : "<none>", _entries.Count));
+      if (RuleLog.IsOn() && ModLog.IsDue("Entry.Update", 2.0)) ModLog.Every("Entry.Update", 2.0, string.Format("Entry.Update() - load failed={0}, target={1}, outlines={2}", _loadFailed, _target != null ? _target.name : "<none>", _entries.Count));
       if (_loadFailed) { if (RuleLog.IsOn() && ModLog.IsDue("Entry.Update:58", 2.0)) ModLog.Every("Entry.Update:58", 2.0, string.Format("Entry.Update: returns (line 58) - when _loadFailed: _loadFailed={0}", _loadFailed)); return; }
 
       try
@@ -218,9 +218,8 @@ namespace FocusFollowedPlayer.Glow
       if (cached != null && Time.time < _nextFind
           && cached.GetPlayerName() == name)
       {
-        var  returnValue = cached;
-        if (RuleLog.IsOn() && ModLog.IsDue("Entry.FindTarget:150", 2.0)) ModLog.Every("Entry.FindTarget:150", 2.0, string.Format("Entry.FindTarget: returns {0} (line 150) - when cached != null && Time.time < _nextFind && cached.GetPlayerName() == name: cached={1}, Time.time={2}, _nextFind={3}, name={4}", returnValue, cached, Time.time, _nextFind, name));
-        return returnValue;
+        if (RuleLog.IsOn() && ModLog.IsDue("Entry.FindTarget:150", 2.0)) ModLog.Every("Entry.FindTarget:150", 2.0, string.Format("Entry.FindTarget: returns {0} (line 150) - when cached != null && Time.time < _nextFind && cached.GetPlayerName() == name: cached={1}, Time.time={2}, _nextFind={3}, name={4}", cached, cached, Time.time, _nextFind, name));
+        return cached;
       }
 
       // The timer is advanced before the scan, so even a failed lookup starts a new quarter-second
@@ -234,9 +233,8 @@ namespace FocusFollowedPlayer.Glow
         if (p == null || p == Player.m_localPlayer) continue;
         if (p.GetPlayerName() == name)
         {
-          var  returnValue = p;
-          if (RuleLog.IsOn() && ModLog.IsDue("Entry.FindTarget:156", 2.0)) ModLog.Every("Entry.FindTarget:156", 2.0, string.Format("Entry.FindTarget: returns {0} (line 156) - when p.GetPlayerName() == name: name={1}", returnValue, name));
-          return returnValue;
+          if (RuleLog.IsOn() && ModLog.IsDue("Entry.FindTarget:156", 2.0)) ModLog.Every("Entry.FindTarget:156", 2.0, string.Format("Entry.FindTarget: returns {0} (line 156) - when p.GetPlayerName() == name: name={1}", p, name));
+          return p;
         }
       }
 
@@ -316,7 +314,7 @@ namespace FocusFollowedPlayer.Glow
 
     private void Rescan()
     {
-      if (RuleLog.IsOn() && ModLog.IsDue("Entry.Rescan", 2.0)) ModLog.Every("Entry.Rescan", 2.0, string.Format("Entry.Rescan() - outlines before={0}, target={1}", _entries.Count, _target != null ? (_target as UnityEngine.Object).name : "<none>"));
+      if (RuleLog.IsOn() && ModLog.IsDue("Entry.Rescan", 2.0)) ModLog.Every("Entry.Rescan", 2.0, string.Format("Entry.Rescan() - outlines before={0}, target={1}", _entries.Count, _target != null ? _target.name : "<none>"));
       int removed = 0;
       int added   = 0;
       int failed  = 0;
@@ -483,7 +481,7 @@ namespace FocusFollowedPlayer.Glow
 
     private void DumpState()
     {
-      if (RuleLog.IsOn() && ModLog.IsDue("Entry.DumpState", 2.0)) ModLog.Every("Entry.DumpState", 2.0, string.Format("Entry.DumpState() - outlines={0}, target={1}", _entries.Count, _target != null ? (_target as UnityEngine.Object).name : "<none>"));
+      if (RuleLog.IsOn() && ModLog.IsDue("Entry.DumpState", 2.0)) ModLog.Every("Entry.DumpState", 2.0, string.Format("Entry.DumpState() - outlines={0}, target={1}", _entries.Count, _target != null ? _target.name : "<none>"));
       try
       {
         var pipeline = UnityEngine.Rendering.GraphicsSettings.currentRenderPipeline;

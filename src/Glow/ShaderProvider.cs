@@ -48,10 +48,9 @@ namespace FocusFollowedPlayer.Glow
             // failed, without touching disk or resources again.
             if (_bundle != null || _bundleTried)
             {
-                var result = _bundle;
                 if (RuleLog.IsOn() && ModLog.IsDue("ShaderProvider.EnsureBundle:30", 2d))
-                    ModLog.Every("ShaderProvider.EnsureBundle:30", 2d, $"ShaderProvider.EnsureBundle: returns {result} (line 30) - when _bundle != null || _bundleTried: _bundle={_bundle}, _bundleTried={_bundleTried}");
-                return result;
+                    ModLog.Every("ShaderProvider.EnsureBundle:30", 2d, $"ShaderProvider.EnsureBundle: returns {_bundle} (line 30) - when _bundle != null || _bundleTried: _bundle={_bundle}, _bundleTried={_bundleTried}");
+                return _bundle;
             }
             // Set before the try, so an exception during loading also counts as the one attempt.
             _bundleTried = true;
@@ -125,14 +124,11 @@ namespace FocusFollowedPlayer.Glow
                     ModLog.Every("ShaderProvider.catch:86", 5d, $"ShaderProvider: caught {ex.GetType().FullName}: {ex.Message} (line 86) - the step is skipped this time and tried again later");
                 FFLog.Error("ShaderProvider.EnsureBundle failed", ex);
             }
-            {
-                // Reached after success, after a load failure, or after a caught exception, so the
-                // result may be null.
-                var result = _bundle;
-                if (RuleLog.IsOn() && ModLog.IsDue("ShaderProvider.EnsureBundle:91", 2d))
-                    ModLog.Every("ShaderProvider.EnsureBundle:91", 2d, $"ShaderProvider.EnsureBundle: returns {result} (line 91)");
-                return result;
-            }
+            // Reached after success, after a load failure, or after a caught exception, so the
+            // result may be null.
+            if (RuleLog.IsOn() && ModLog.IsDue("ShaderProvider.EnsureBundle:91", 2d))
+                ModLog.Every("ShaderProvider.EnsureBundle:91", 2d, $"ShaderProvider.EnsureBundle: returns {_bundle} (line 91)");
+            return _bundle;
         }
 
         /// <summary>Resolve the real bundle path for an asset, tolerating case/extension differences.</summary>
@@ -150,12 +146,9 @@ namespace FocusFollowedPlayer.Glow
             {
                 if (n.ToLowerInvariant() == want)
                 {
-                    {
-                        var __result = n;
-                        if (RuleLog.IsOn() && ModLog.IsDue("ShaderProvider.ResolvePath:105", 2d))
-                            ModLog.Every("ShaderProvider.ResolvePath:105", 2d, $"ShaderProvider.ResolvePath: returns {__result} (line 105) - when n.ToLowerInvariant() == want: want={want}");
-                        return __result;
-                    }
+                    if (RuleLog.IsOn() && ModLog.IsDue("ShaderProvider.ResolvePath:105", 2d))
+                        ModLog.Every("ShaderProvider.ResolvePath:105", 2d, $"ShaderProvider.ResolvePath: returns {n} (line 105) - when n.ToLowerInvariant() == want: want={want}");
+                    return n;
                 }
             }
             // Maybe the asset was stored under a different extension or path.
@@ -169,12 +162,9 @@ namespace FocusFollowedPlayer.Glow
                 if (Path.GetFileName(n.ToLowerInvariant()) == fileOnly)
                 {
                     FFLog.Warn("ShaderProvider: asset '" + expected + "' not at expected path, using '" + n + "'. Rename/move it in the Unity project (see README) and rebuild the bundle.");
-                    {
-                        var __result = n;
-                        if (RuleLog.IsOn() && ModLog.IsDue("ShaderProvider.ResolvePath:113", 2d))
-                            ModLog.Every("ShaderProvider.ResolvePath:113", 2d, $"ShaderProvider.ResolvePath: returns {__result} (line 113)");
-                        return __result;
-                    }
+                    if (RuleLog.IsOn() && ModLog.IsDue("ShaderProvider.ResolvePath:113", 2d))
+                        ModLog.Every("ShaderProvider.ResolvePath:113", 2d, $"ShaderProvider.ResolvePath: returns {n} (line 113)");
+                    return n;
                 }
             }
             if (RuleLog.IsOn() && ModLog.IsDue("ShaderProvider.ResolvePath:115", 2d))
@@ -208,11 +198,8 @@ namespace FocusFollowedPlayer.Glow
                 // and the log then reports FAILED.
                 var loaded = b.LoadAsset<T>(real);
                 FFLog.Verbose("ShaderProvider: optional asset '" + real + "' (" + typeof(T).Name + ") -> " + (loaded != null ? "loaded" : "FAILED to load"));
-                {
-                    var __result = loaded;
-                    if (RuleLog.IsOn()) ModLog.Verbose($"ShaderProvider.LoadOptional: returns {__result} (line 136)");
-                    return __result;
-                }
+                if (RuleLog.IsOn()) ModLog.Verbose($"ShaderProvider.LoadOptional: returns {loaded} (line 136)");
+                return loaded;
             }
             catch (Exception ex)
             {
@@ -229,10 +216,9 @@ namespace FocusFollowedPlayer.Glow
             // The loaded shader is cached, so the bundle is searched at most once per shader.
             if (_shader != null)
             {
-                var result = _shader;
                 if (RuleLog.IsOn() && ModLog.IsDue("ShaderProvider.Get:148", 2d))
-                    ModLog.Every("ShaderProvider.Get:148", 2d, $"ShaderProvider.Get: returns {result} (line 148) - when _shader != null: _shader={_shader}");
-                return result;
+                    ModLog.Every("ShaderProvider.Get:148", 2d, $"ShaderProvider.Get: returns {_shader} (line 148) - when _shader != null: _shader={_shader}");
+                return _shader;
             }
             // Once an attempt has been made and no shader was found, later calls return null
             // immediately without searching again.
@@ -282,12 +268,9 @@ namespace FocusFollowedPlayer.Glow
                     ModLog.Every("ShaderProvider.catch:173", 5d, $"ShaderProvider: caught {ex.GetType().FullName}: {ex.Message} (line 173) - the step is skipped this time and tried again later");
                 FFLog.Error("ShaderProvider.Get failed", ex);
             }
-            {
-                var result = _shader;
-                if (RuleLog.IsOn() && ModLog.IsDue("ShaderProvider.Get:177", 2d))
-                    ModLog.Every("ShaderProvider.Get:177", 2d, $"ShaderProvider.Get: returns {result} (line 177)");
-                return result;
-            }
+            if (RuleLog.IsOn() && ModLog.IsDue("ShaderProvider.Get:177", 2d))
+                ModLog.Every("ShaderProvider.Get:177", 2d, $"ShaderProvider.Get: returns {_shader} (line 177)");
+            return _shader;
         }
 
         public static void Unload()

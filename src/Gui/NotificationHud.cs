@@ -306,7 +306,7 @@ namespace FocusFollowedPlayer.Gui
             row.Add(l2);
 
             labels = new Label[] { l1, l2 };
-            { var __r = box; if (RuleLog.IsOn() && ModLog.IsDue("Msg.MakeBox:182", 2)) ModLog.Every("Msg.MakeBox:182", 2, $"Msg.MakeBox: returns {__r} (line 182)"); return __r; }
+            if (RuleLog.IsOn() && ModLog.IsDue("Msg.MakeBox:182", 2)) ModLog.Every("Msg.MakeBox:182", 2, $"Msg.MakeBox: returns {box} (line 182)"); return box;
         }
 
         private void OnDestroy()

@@ -138,7 +138,7 @@ namespace FocusFollowedPlayer.Gui
             label.style.whiteSpace = WhiteSpace.NoWrap;
 
             if (title) SetFont(label, true);
-            { var __r = label; if (RuleLog.IsOn() && ModLog.IsDue("Theme.MakeLabel:82", 2)) ModLog.Every("Theme.MakeLabel:82", 2, $"Theme.MakeLabel: returns {__r} (line 82)"); return __r; }
+            if (RuleLog.IsOn() && ModLog.IsDue("Theme.MakeLabel:82", 2)) ModLog.Every("Theme.MakeLabel:82", 2, $"Theme.MakeLabel: returns {label} (line 82)"); return label;
         }
 
         public static void SetFont(VisualElement e, bool bold)

@@ -158,10 +158,9 @@ namespace FocusFollowedPlayer.Portals
             s = sb.ToString().Trim();
             if (s.Length > MaxPortalNameLength)
                 s = s.Substring(0, MaxPortalNameLength).TrimEnd();
-            string value = s;
             if (RuleLog.IsOn() && ModLog.IsDue("PortalTracker.Sanitize:89", 2d))
-                ModLog.Every("PortalTracker.Sanitize:89", 2d, "PortalTracker.Sanitize: returns " + value + " (line 89)");
-            return value;
+                ModLog.Every("PortalTracker.Sanitize:89", 2d, "PortalTracker.Sanitize: returns " + s + " (line 89)");
+            return s;
         }
 
         private static bool SameName(string a, string b)

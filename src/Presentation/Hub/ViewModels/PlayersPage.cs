@@ -74,7 +74,7 @@ namespace FocusFollowedPlayer.Presentation.Hub.ViewModels
             // For example, following "Alpha" with "Alpha" and "Beta" online gives
             // "Alpha|Alpha,Beta". Status and portal text are not part of the string.
             p.State = followed + "|" + string.Join(",", others.ToArray());
-            { var __r = p; if (RuleLog.IsOn()) ModLog.Verbose($"PlayersPage.Build: returns {__r} (line 60)"); return __r; }
+            if (RuleLog.IsOn()) ModLog.Verbose($"PlayersPage.Build: returns {p} (line 60)"); return p;
         }
     }
 }

@@ -583,7 +583,7 @@ namespace FocusFollowedPlayer.Arrow
             this._mat.SetFloat("_ZTest", (float)CompareFunction.Always);
             this._mat.SetFloat("_StencilComp", (float)CompareFunction.Always);
             this._mat.SetFloat("_StencilOp", (float)StencilOp.Keep);
-            this._mat.SetFloat("_ColorMask", 15f);
+            this._mat.SetFloat("_ColorMask", (float)ColorWriteMask.All);
             this._mat.SetFloat("_Width", 0f);
 
             // Both meshes are built up front; ApplyShape only switches between them.

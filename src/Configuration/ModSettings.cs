@@ -494,7 +494,7 @@ namespace FocusFollowedPlayer.Configuration
             // Runs after all binds and moves, so every entry marked IsAdminOnly, such as
             // ModEnabled, exists and already holds its moved value.
             Int32 synced = ModSync.ShareAdminOnly(c);
-            ModLog.Verbose("ModSettings.Bind: network check registered (everyone " + "2.0.2" + "), " + synced.ToString() + " admin-only setting(s) decided by the server");
+            ModLog.Verbose("ModSettings.Bind: network check registered (everyone " + Plugin.ModVersion + "), " + synced.ToString() + " admin-only setting(s) decided by the server");
 
             // Keep the arrow distance glued to the glow distance.
             SyncRanges.SettingChanged += (object o, EventArgs e) => { SyncArrowRangeToGlow(); };

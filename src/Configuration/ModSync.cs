@@ -7,6 +7,7 @@
  */
 using System;
 using BepInEx.Configuration;
+using FocusFollowedPlayer.Bootstrap;
 using FocusFollowedPlayer.Core;
 using KydlCore.Common;
 using KydlCore.ServerSync;
@@ -23,7 +24,7 @@ namespace FocusFollowedPlayer.Configuration
         /// Shared ConfigSync - everyone needs the same mod version on
         /// server and clients
         /// </summary>
-        public static readonly ConfigSync Sync = KydlCore.Common.KyNetwork.Register("com.velvemex.FocusFollowedPlayer", "FocusFollowedPlayer", "2.0.2", KydlCore.Common.KyNetworkLevel.MATCH_MODS);
+        public static readonly ConfigSync Sync = KydlCore.Common.KyNetwork.Register(Plugin.ModGuid, Plugin.ModName, Plugin.ModVersion, KydlCore.Common.KyNetworkLevel.MATCH_MODS);
 
         /// <summary>
         /// Logs the network check once the mod has started
@@ -43,7 +44,7 @@ namespace FocusFollowedPlayer.Configuration
         {
             // Returns what KyNetwork.Share returns, not the argument itself.
             ConfigEntry<T> shared = KydlCore.Common.KyNetwork.Share(Sync, entry);
-            ModLog.Verbose("ModSync.Share: [" + entry.Definition.Section + "] " + entry.Definition.Key + " is decided by the server (mod version 2.0.2)");
+            ModLog.Verbose("ModSync.Share: [" + entry.Definition.Section + "] " + entry.Definition.Key + " is decided by the server (mod version " + Plugin.ModVersion + ")");
             return shared;
         }
 

@@ -8,6 +8,7 @@
  */
 using System;
 using KydlCore.Common;
+using FocusFollowedPlayer.Bootstrap;
 using FocusFollowedPlayer.Core;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -32,7 +33,7 @@ internal static class GlowClones
     }
     // Names starting with FFP_ are skipped, so a clone given such a name is not copied again on a
     // later scan; the comparison is ordinal.
-    if (r.name.StartsWith("FFP_", StringComparison.Ordinal))
+    if (r.name.StartsWith(Plugin.ObjPrefix, StringComparison.Ordinal))
     {
       if (RuleLog.IsOn() && ModLog.IsDue("Entry.Eligible:279", 2)) ModLog.Every("Entry.Eligible:279", 2, $"Entry.Eligible: returns false (line 279) - inputs (r={r})");
       return false;

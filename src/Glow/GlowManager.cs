@@ -263,8 +263,8 @@ namespace FocusFollowedPlayer.Glow
       // Render queues 3099, 3100 and 3101 order the passes for each body: clear, then mask, then
       // hull. The clear pass writes no colour, culls nothing and sets the stencil to zero.
       _clearMat = new Material(shader) { name = "FFP_ClearMat", renderQueue = 3099 };
-      _clearMat.SetFloat(CullId, 0f);
-      _clearMat.SetFloat(StencilCompId, 8f);
+      _clearMat.SetFloat(CullId, (float)UnityEngine.Rendering.CullMode.Off);
+      _clearMat.SetFloat(StencilCompId, (float)UnityEngine.Rendering.CompareFunction.Always);
       _clearMat.SetFloat(StencilOpId, (float)UnityEngine.Rendering.StencilOp.Zero);
       _clearMat.SetFloat(ColorMaskId, 0f);
 
@@ -272,7 +272,7 @@ namespace FocusFollowedPlayer.Glow
       // colour, and replaces the stencil there.
       _maskMat = new Material(shader) { name = "FFP_MaskMat", renderQueue = 3100 };
       _maskMat.SetFloat(CullId, (float)UnityEngine.Rendering.CullMode.Back);
-      _maskMat.SetFloat(StencilCompId, 8f);
+      _maskMat.SetFloat(StencilCompId, (float)UnityEngine.Rendering.CompareFunction.Always);
       _maskMat.SetFloat(StencilOpId, (float)UnityEngine.Rendering.StencilOp.Replace);
       _maskMat.SetFloat(ColorMaskId, 0f);
       _maskMat.SetFloat(WidthId, 0f);

@@ -214,8 +214,8 @@ namespace FocusFollowedPlayer.Portals
                 return;
             }
 
-            // Target 0 addresses every peer; receivers skip their own name.
-            routed.InvokeRoutedRPC(0L, RpcName, portal);
+            // Everybody addresses every peer; receivers skip their own name.
+            routed.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcName, portal);
         }
 
         // Receives another player's portal use and stores it under their name.

@@ -23,7 +23,7 @@ namespace FocusFollowedPlayer.Testing.TestHooks
 
         // True when a tab with that id is registered for this mod.
         [KydlCore.Common.TestHook("FocusFollowedPlayer.tabRegistered")]
-        private static bool TabRegistered(string id) { return KyHub.HasTab("com.velvemex.FocusFollowedPlayer", id); }
+        private static bool TabRegistered(string id) { return KyHub.HasTab(Plugin.ModGuid, id); }
 
         // The player this mod currently follows ("" when not following anyone).
         [KydlCore.Common.TestHook("FocusFollowedPlayer.followed")]

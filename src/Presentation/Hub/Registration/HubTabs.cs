@@ -8,6 +8,7 @@
  * afterwards.
  */
 using BepInEx.Configuration;
+using FocusFollowedPlayer.Bootstrap;
 using FocusFollowedPlayer.Core;
 using FocusFollowedPlayer.Presentation.Hub.ViewModels;
 using KydlCore.Common;
@@ -33,7 +34,7 @@ namespace FocusFollowedPlayer.Presentation.Hub.Registration
         internal const string ArrowId = "arrow";
         internal const string AlertsId = "alerts";
 
-        private const string ModGuid = "com.velvemex.FocusFollowedPlayer";
+        private const string ModGuid = Plugin.ModGuid;
 
         // Order of our tabs on the mod's Hub page.
         private const int PlayersOrder = 0;
@@ -64,7 +65,7 @@ namespace FocusFollowedPlayer.Presentation.Hub.Registration
         /// </summary>
         internal static bool RegisterModPage(ConfigFile config)
         {
-            KyHub.SetModTitle(ModGuid, "FocusFollowedPlayer", null);
+            KyHub.SetModTitle(ModGuid, Plugin.ModName, null);
             // Unsubscribe first so a repeated registration never subscribes twice.
             KyHub.TabShown -= OnTabShown;
             KyHub.TabShown += OnTabShown;

@@ -75,15 +75,15 @@ namespace FocusFollowedPlayer
 
             // The sliders start from the parsed channels, so an untouched slider hands them back
             // unchanged and the typed colour survives.
-            int nr1 = Mathf.RoundToInt(GUILayout.HorizontalSlider(r, 0f, 255f, GUILayout.Width(60)));
-            int ng1 = Mathf.RoundToInt(GUILayout.HorizontalSlider(g, 0f, 255f, GUILayout.Width(60)));
-            int nb1 = Mathf.RoundToInt(GUILayout.HorizontalSlider(b, 0f, 255f, GUILayout.Width(60)));
+            int sliderR = Mathf.RoundToInt(GUILayout.HorizontalSlider(r, 0f, 255f, GUILayout.Width(60)));
+            int sliderG = Mathf.RoundToInt(GUILayout.HorizontalSlider(g, 0f, 255f, GUILayout.Width(60)));
+            int sliderB = Mathf.RoundToInt(GUILayout.HorizontalSlider(b, 0f, 255f, GUILayout.Width(60)));
 
             GUILayout.EndHorizontal();
 
-            if (nr1 != r || ng1 != g || nb1 != b)
+            if (sliderR != r || sliderG != g || sliderB != b)
             {
-                r = nr1; g = ng1; b = nb1;
+                r = sliderR; g = sliderG; b = sliderB;
                 // A slider change wins over the typed text, which is discarded so the box shows
                 // the slider's hex.
                 Typing.Remove(controlName);

@@ -356,7 +356,7 @@ namespace FocusFollowedPlayer.Configuration
             ImportOldFile(c);
             // Entries BepInEx already wrote: captured BEFORE the binds for
             // the comma repair below
-            String[] arrowBefore = KydlCore.Common.ConfigTools.Capture(c);
+            String[] entriesBefore = KydlCore.Common.ConfigTools.Capture(c);
 
             // Old runs before c.Bind because call arguments are evaluated first; its result only
             // serves as the default, used when the file has no value under the new key.
@@ -488,7 +488,7 @@ namespace FocusFollowedPlayer.Configuration
 
             // Uses the entry list captured before the binds, so the repair can compare against
             // what the file held before binding.
-            KydlCore.Common.ConfigTools.ApplyCommaFix(c, arrowBefore);
+            KydlCore.Common.ConfigTools.ApplyCommaFix(c, entriesBefore);
             KydlCore.Common.ConfigTools.DropRemoved(c);
 
             // Runs after all binds and moves, so every entry marked IsAdminOnly, such as

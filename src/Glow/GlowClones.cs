@@ -115,32 +115,32 @@ internal static class GlowClones
 
   /// <summary>Clone follows the original's pose and mesh settings.</summary>
   internal static void Apply(
-    SkinnedMeshRenderer c, SkinnedMeshRenderer s, Transform[] sb, bool bonesChanged)
+    SkinnedMeshRenderer clone, SkinnedMeshRenderer source, Transform[] bones, bool bonesChanged)
   {
-    if (RuleLog.IsOn() && ModLog.IsDue("Entry.Apply", 2)) ModLog.Every("Entry.Apply", 2, $"Entry.Apply(c={c}, s={s}, sb={sb}, bonesChanged={bonesChanged})");
-    // A missing or destroyed clone is skipped; s is not checked.
-    if (c == null)
+    if (RuleLog.IsOn() && ModLog.IsDue("Entry.Apply", 2)) ModLog.Every("Entry.Apply", 2, $"Entry.Apply(clone={clone}, source={source}, bones={bones}, bonesChanged={bonesChanged})");
+    // A missing or destroyed clone is skipped; source is not checked.
+    if (clone == null)
     {
-      if (RuleLog.IsOn() && ModLog.IsDue("Entry.Apply:348", 2)) ModLog.Every("Entry.Apply:348", 2, $"Entry.Apply: returns (line 348) - inputs (c={c}, s={s}, sb={sb}, bonesChanged={bonesChanged})");
+      if (RuleLog.IsOn() && ModLog.IsDue("Entry.Apply:348", 2)) ModLog.Every("Entry.Apply:348", 2, $"Entry.Apply: returns (line 348) - inputs (clone={clone}, source={source}, bones={bones}, bonesChanged={bonesChanged})");
       return;
     }
-    // A new root bone or mesh also rewrites the bones from sb, keeping mesh and bone list matched.
-    // Example: same bones and root but a new mesh sets changed, so c.bones = sb.
+    // A new root bone or mesh also hands bones to the clone, keeping mesh and bone list matched.
+    // Example: same bones and root but a new mesh sets changed, so clone.bones = bones.
     bool changed = bonesChanged;
-    if (c.rootBone != s.rootBone)
+    if (clone.rootBone != source.rootBone)
     {
-      c.rootBone = s.rootBone;
+      clone.rootBone = source.rootBone;
       changed = true;
     }
-    if (c.sharedMesh != s.sharedMesh)
+    if (clone.sharedMesh != source.sharedMesh)
     {
-      c.sharedMesh = s.sharedMesh;
+      clone.sharedMesh = source.sharedMesh;
       changed = true;
     }
-    if (changed) c.bones = sb;
+    if (changed) clone.bones = bones;
     // Values are compared first so unchanged settings are not written on every call.
-    if (c.updateWhenOffscreen != s.updateWhenOffscreen) c.updateWhenOffscreen = s.updateWhenOffscreen;
-    if (c.localBounds != s.localBounds) c.localBounds = s.localBounds;
+    if (clone.updateWhenOffscreen != source.updateWhenOffscreen) clone.updateWhenOffscreen = source.updateWhenOffscreen;
+    if (clone.localBounds != source.localBounds) clone.localBounds = source.localBounds;
   }
 
   /// <summary>Same bone list? Only then does it pay off to copy the full arrays.</summary>

@@ -202,9 +202,9 @@ namespace FocusFollowedPlayer.Glow
       if (c == null)   { if (RuleLog.IsOn() && ModLog.IsDue("Entry.NameOf:135", 2.0)) ModLog.Every("Entry.NameOf:135", 2.0, string.Format("Entry.NameOf: returns \"<none>\" (line 135) - inputs (c={0})", c)); return "<none>"; }
       var  player = c as Player;
       // Falls back to the Unity object name for components that are not players.
-      var  returnValue = player != null ? player.GetPlayerName() : c.name;
-      if (RuleLog.IsOn() && ModLog.IsDue("Entry.NameOf:137", 2.0)) ModLog.Every("Entry.NameOf:137", 2.0, "Entry.NameOf: returns " + returnValue + " (line 137)");
-      return returnValue;
+      var  name = player != null ? player.GetPlayerName() : c.name;
+      if (RuleLog.IsOn() && ModLog.IsDue("Entry.NameOf:137", 2.0)) ModLog.Every("Entry.NameOf:137", 2.0, "Entry.NameOf: returns " + name + " (line 137)");
+      return name;
     }
 
     private Component FindTarget()

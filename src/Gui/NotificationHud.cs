@@ -298,14 +298,14 @@ namespace FocusFollowedPlayer.Gui
             row.style.alignItems = Align.Center;
             box.Add(row);
 
-            // `l1` has no font of its own and inherits the regular font from the root; `l2` gets
-            // the bold font through the title flag.
-            Label l1 = Theme.MakeLabel(prefix, size, Color.white);
-            Label l2 = Theme.MakeLabel(bold, size, Color.white, true);
-            row.Add(l1);
-            row.Add(l2);
+            // `prefixLabel` has no font of its own and inherits the regular font from the root;
+            // `boldLabel` gets the bold font through the title flag.
+            Label prefixLabel = Theme.MakeLabel(prefix, size, Color.white);
+            Label boldLabel = Theme.MakeLabel(bold, size, Color.white, true);
+            row.Add(prefixLabel);
+            row.Add(boldLabel);
 
-            labels = new Label[] { l1, l2 };
+            labels = new Label[] { prefixLabel, boldLabel };
             if (RuleLog.IsOn() && ModLog.IsDue("Msg.MakeBox:182", 2)) ModLog.Every("Msg.MakeBox:182", 2, $"Msg.MakeBox: returns {box} (line 182)"); return box;
         }
 

@@ -186,12 +186,12 @@ namespace FocusFollowedPlayer.Portals
             FFLog.Verbose("PortalTracker: local player took portal '" + portal + "'");
 
             // Anyone whose stored portal matches the one I just used is cleared.
-            var settler = new List<string>();
+            var toClear = new List<string>();
             // Keys are collected first and removed in a second loop, because removing from a
             // Dictionary while enumerating it throws InvalidOperationException.
             foreach (var kv in _pending)
-                if (SameName(kv.Value, portal)) settler.Add(kv.Key);
-            foreach (var who in settler)
+                if (SameName(kv.Value, portal)) toClear.Add(kv.Key);
+            foreach (var who in toClear)
             {
                 _pending.Remove(who);
                 FFLog.Verbose("PortalTracker: '" + who + "' portal info cleared (I used the same portal)");

@@ -47,21 +47,20 @@ namespace FocusFollowedPlayer.Presentation.Hub.ViewModels
                 List<IList<KyCell>> rows = new List<IList<KyCell>>();
                 foreach (string name in others)
                 {
-                    // The button's lambda captures `n` and `isFollowed` from this pass of the
+                    // The button's lambda captures `name` and `isFollowed` from this pass of the
                     // loop. Clicking the followed player's row calls `SetFollowed("")` to
                     // unfollow; any other row switches the follow to that name.
-                    string n = name;
-                    bool isFollowed = n == followed;
-                    string pp;
-                    string pendingCell = ModSettings.Active && PortalTracker.TryGetPending(n, out pp)
-                        ? "Portal: " + PortalTracker.Display(pp) : "";
+                    bool isFollowed = name == followed;
+                    string portal;
+                    string pendingCell = ModSettings.Active && PortalTracker.TryGetPending(name, out portal)
+                        ? "Portal: " + PortalTracker.Display(portal) : "";
                     // Real widget per name — owns its click.
                     rows.Add(new List<KyCell> {
-                        KyCell.Label(n),
-                        KyCell.Label(FollowManager.GetStatus(n).Describe()),
+                        KyCell.Label(name),
+                        KyCell.Label(FollowManager.GetStatus(name).Describe()),
                         KyCell.Label(pendingCell),
                         KyCell.Button(isFollowed ? "Unfollow" : "Follow",
-                            () => FollowManager.SetFollowed(isFollowed ? "" : n))
+                            () => FollowManager.SetFollowed(isFollowed ? "" : name))
                     });
                 }
                 // Four headers for the four cells per row; the button column has an empty header.

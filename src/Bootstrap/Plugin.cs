@@ -26,7 +26,7 @@ namespace FocusFollowedPlayer.Bootstrap
 {
     /// <summary>
     /// The BepInEx entry point. Slim by design - it binds the config, wires the log sink and the
-    /// logger, applies the Harmony patches, hands the features to the <ModInstaller> conductor,
+    /// logger, applies the Harmony patches, hands the features to the <see cref="ModInstaller"/> conductor,
     /// runs the per-frame toggle/clean-up, and tears everything down on destroy. The behaviour
     /// lives in the installer and the features, not here.
     /// </summary>

@@ -11,7 +11,7 @@ namespace UnityEngine
         private static int _nextId;
         internal bool _destroyed;
         private readonly int _id = ++_nextId;
-        public string name { get; set; } = "";
+        public virtual string name { get; set; } = "";
 
         /// <summary>Marks the object for destruction at the end of the frame, as Unity does.</summary>
         public static void Destroy(Object obj) { if (!IsNull(obj)) Engine.QueueDestroy(obj); }
@@ -106,7 +106,7 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
-        public new string name { get => gameObject.name; set => gameObject.name = value; }
+        public override string name { get => gameObject.name; set => gameObject.name = value; }
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) where T : class => gameObject.GetComponentsInChildren<T>(includeInactive);
 
